@@ -8,7 +8,6 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using System.Speech.Synthesis;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
