@@ -57,7 +57,7 @@ internal static class Program{
     /// </summary>
     internal static void Serve(){
         HttpListener listener=new HttpListener();listener.Prefixes.Add(ServiceUrl);
-        try{listener.Start();}catch(Exception){return;}
+        try{listener.Start();}catch(System.ComponentModel.Win32Exception){return;}
         Thread t=new Thread(delegate(){
             while(listener.IsListening){HttpListenerContext context=listener.GetContext();ThreadPool.QueueUserWorkItem(_=>Answer(context));}
         });
