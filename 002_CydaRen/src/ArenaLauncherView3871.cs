@@ -78,17 +78,7 @@ internal sealed class ArenaLauncherView3871 : Form
             if (File.Exists(imagePath))
                 using (var loaded = Image.FromFile(imagePath))
                     background = new Bitmap(loaded);
-            healthUrl = "https://auth.example/health";
-            try
-            {
-                var values = ArenaOptions.Read(Path.Combine(dir, "launcher-config.json"));
-                object authBase; Uri authUri;
-                if (values.TryGetValue("authBaseUrl", out authBase)
-                    && Uri.TryCreate(Convert.ToString(authBase), UriKind.Absolute, out authUri)
-                    && (authUri.Scheme == "http" || authUri.Scheme == "https"))
-                    healthUrl = new Uri(authUri, "/health").AbsoluteUri;
-            }
-            catch {}
+            healthUrl = new Uri(ArenaOptions.AuthBase(dir), "/health").AbsoluteUri;
             http.Timeout = TimeSpan.FromSeconds(5);
             string[] names = { "JOUER", "TUTORIEL", "ACTUALITÉS" };
             for (int index = 0; index < 3; index++)

@@ -34,6 +34,22 @@ internal sealed class ArenaOptions : Form {
     }
 
     /// <summary>
+    /// The game's server named by authBaseUrl in the launcher-config.json of the folder: an
+    /// absolute http or https address, else https://auth.example, also when the file cannot be read.
+    /// </summary>
+    internal static Uri AuthBase(string dir) {
+        try {
+            object authBase; Uri authUri;
+            if (Read(Path.Combine(dir, "launcher-config.json")).TryGetValue("authBaseUrl", out authBase)
+                && Uri.TryCreate(Convert.ToString(authBase), UriKind.Absolute, out authUri)
+                && (authUri.Scheme == "http" || authUri.Scheme == "https"))
+                return authUri;
+        }
+        catch {}
+        return new Uri("https://auth.example");
+    }
+
+    /// <summary>
     /// Writes the text to a unique temporary file beside the target, flushed to disk, then swaps it
     /// in, so an interruption never leaves a half-written file. The finally removes the temporary
     /// file if the swap did not happen.

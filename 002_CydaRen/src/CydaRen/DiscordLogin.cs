@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.IO;
 using System.Windows.Forms;
 
 namespace CydaRen
@@ -33,13 +32,7 @@ internal sealed class DiscordLogin:Form{
     /// The sign-in page of the server named by authBaseUrl in the launcher's configuration.
     /// </summary>
     internal static string SignInUrl(){
-        Uri authUri=new Uri("https://auth.example");
-        try{
-            object authBase;Uri configured;
-            if(ArenaOptions.Read(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"launcher-config.json")).TryGetValue("authBaseUrl",out authBase)
-                &&Uri.TryCreate(Convert.ToString(authBase),UriKind.Absolute,out configured)&&(configured.Scheme=="http"||configured.Scheme=="https"))authUri=configured;
-        }catch{}
-        return new Uri(authUri,"/auth/discord").AbsoluteUri;
+        return new Uri(ArenaOptions.AuthBase(AppDomain.CurrentDomain.BaseDirectory),"/auth/discord").AbsoluteUri;
     }
     /// <summary>
     /// Hands the code to the launcher and closes the dialog, or returns the message that says why
