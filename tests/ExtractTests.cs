@@ -5,16 +5,9 @@ using Xunit;
 
 public class ExtractTests
 {
-    const string Copy = "Skyrim Special Edition - Pelraren";
+    const string Copy = ArenaInstallation3888.Folder;
 
-    static string Zip(string folder, params string[] entries)
-    {
-        string path = Path.Combine(folder, "a.zip");
-        using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
-            foreach (string entry in entries)
-                using (var writer = new StreamWriter(zip.CreateEntry(entry).Open())) writer.Write(entry);
-        return path;
-    }
+    static string Zip(string folder, params string[] entries) { return Support.Zip(Path.Combine(folder, "a.zip"), entries); }
 
     [Fact]
     public void ZipIsExtractedIntoTheCopyWithoutRetiredFilesOrOutsidePlugins()

@@ -1,5 +1,4 @@
 using System.IO;
-using System.IO.Compression;
 using Xunit;
 
 public class MaintenanceTests
@@ -14,12 +13,10 @@ public class MaintenanceTests
     [Fact]
     public void GoodArchiveIsExtractedIntoTheCopy()
     {
-        string folder = Support.Folder(), copy = Support.Game(folder, "Skyrim Special Edition - Pelraren");
-        string zip = Path.Combine(folder, "fix.zip"), progress = Path.Combine(folder, "progress.txt");
-        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
-            using (var writer = new StreamWriter(archive.CreateEntry("Data/fixed.txt").Open())) writer.Write("fixed");
+        string folder = Support.Folder(), copy = Support.Game(folder, ArenaInstallation3888.Folder);
+        string zip = Support.Zip(Path.Combine(folder, "fix.zip"), "Data/fixed.txt"), progress = Path.Combine(folder, "progress.txt");
         Assert.Equal(0, Repair(progress, copy, zip));
-        Assert.Equal("fixed", File.ReadAllText(Path.Combine(copy, "Data", "fixed.txt")));
+        Assert.Equal("Data/fixed.txt", File.ReadAllText(Path.Combine(copy, "Data", "fixed.txt")));
         Assert.StartsWith("100\n", File.ReadAllText(progress));
     }
 
@@ -34,9 +31,8 @@ public class MaintenanceTests
     [Fact]
     public void RefusedExtractionKeepsTheEngineCodeWithTheRewrittenText()
     {
-        string folder = Support.Folder(), copy = Support.Game(folder, "Skyrim Special Edition - Pelraren");
-        string zip = Path.Combine(folder, "bad.zip"), progress = Path.Combine(folder, "progress.txt");
-        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create)) archive.CreateEntry("../escape.txt");
+        string folder = Support.Folder(), copy = Support.Game(folder, ArenaInstallation3888.Folder);
+        string zip = Support.Zip(Path.Combine(folder, "bad.zip"), "../escape.txt"), progress = Path.Combine(folder, "progress.txt");
         Assert.Equal(1, Repair(progress, copy, zip));
         Assert.Contains("Extraction interrompue", File.ReadAllText(progress));
     }
@@ -44,7 +40,7 @@ public class MaintenanceTests
     [Fact]
     public void SelfUpdateIsRefusedWhileTheGameRuns()
     {
-        string folder = Support.Folder(), copy = Support.Game(folder, "Skyrim Special Edition - Pelraren"), progress = Path.Combine(folder, "progress.txt");
+        string folder = Support.Folder(), copy = Support.Game(folder, ArenaInstallation3888.Folder), progress = Path.Combine(folder, "progress.txt");
         using (var game = Support.Skyrim())
         {
             try { Assert.Equal(20, Repair(progress, copy, Path.Combine(folder, "none.zip"), "--mode", "self-update")); }

@@ -45,6 +45,15 @@ internal static class Support
         File.WriteAllText(path, text);
     }
 
+    /// <summary>A zip whose entries each hold their own name.</summary>
+    internal static string Zip(string path, params string[] entries)
+    {
+        using (var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create))
+            foreach (string entry in entries)
+                using (var writer = new StreamWriter(zip.CreateEntry(entry).Open())) writer.Write(entry);
+        return path;
+    }
+
     internal static string Quote(string value) { return "\"" + value + "\""; }
 
     /// <summary>Starts a program of out/ (or another folder) under Mono.</summary>
