@@ -48,6 +48,7 @@ internal class ArenaMaintenanceGuard {
     for (int i = 0; i + 1 < args.Length; i++) if (args[i] == "--game-path" && !string.Equals(Path.GetFileName(Path.GetFullPath(args[i + 1]).TrimEnd('\\')), "Skyrim Special Edition - Pelraren", StringComparison.OrdinalIgnoreCase)) { if (progress != null) File.WriteAllText(progress, "0\nDossier solo protégé\nFerme puis relance Pelraren pour préparer sa copie indépendante.\n", new UTF8Encoding(false)); return 22; }
     using (var mutex = new Mutex(false, @"Local\ArenaMaintenanceSerial3833")) {
       bool acquired = false;
+      string temp = null;
       try {
         // An abandoned mutex is still owned by this thread, so the run proceeds.
         try { acquired = mutex.WaitOne(TimeSpan.FromMinutes(15)); } catch (AbandonedMutexException) { acquired = true; }
@@ -61,7 +62,7 @@ internal class ArenaMaintenanceGuard {
         string source = Path.Combine(app, "PelrarenMaintenanceCore.exe");
         // A fresh GUID folder per run keeps two copies from colliding and leaves the file in the
         // app folder unlocked while the copy runs.
-        string temp = Path.Combine(Path.GetTempPath(), "ArenaMaintenance3833-" + Guid.NewGuid().ToString("N"));
+        temp = Path.Combine(Path.GetTempPath(), "ArenaMaintenance3833-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(temp);
         string core = Path.Combine(temp, "PelrarenMaintenanceCore.exe");
         File.Copy(source, core);
@@ -87,6 +88,8 @@ internal class ArenaMaintenanceGuard {
         }
       } catch (Exception ex) {
         try { File.AppendAllText(Path.Combine(app, "arena-maintenance-guard.log"), DateTime.UtcNow.ToString("o") + " " + ex + Environment.NewLine); } catch {}
+        // A copy or start that failed leaves no per-run folder behind either.
+        try { if (temp != null) Directory.Delete(temp, true); } catch {}
         return 20;
       } finally {
         // Released only when owned, since ReleaseMutex throws otherwise.

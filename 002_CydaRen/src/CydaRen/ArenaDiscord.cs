@@ -179,7 +179,7 @@ internal sealed class ArenaDiscord:Button{
                     // Closing the Discord form ends the whole embedded UI, including open dialogs
                     // and this thread's message loop.
                     form.FormClosed+=delegate{if(arenaOptions!=null)arenaOptions.Close();if(discordDialog!=null)discordDialog.Close();Application.ExitThread();};
-                    resize();view.Show();header.Show();brand.Show();form.Show();settingsHost.Show();
+                    resize();view.Show();header.Show();readiness.Show();brand.Show();form.Show();settingsHost.Show();
                     // Checks every 250 ms for launcher exit and re-lays out; any error closes the
                     // UI instead of letting the loop fail.
                     timer.Interval=250;timer.Tick+=delegate{try{if(core.HasExited){form.Close();return;}resize();}catch{form.Close();}};timer.Start();
