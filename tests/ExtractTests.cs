@@ -5,7 +5,7 @@ using Xunit;
 
 public class ExtractTests
 {
-    const string Copy = ArenaInstallation3888.Folder;
+    const string Copy = ArenaInstallation.Folder;
 
     static string Zip(string folder, params string[] entries) { return Support.Zip(Path.Combine(folder, "a.zip"), entries); }
 

@@ -48,7 +48,7 @@ public class LauncherViewTests
             {
                 Support.Ui(() =>
                 {
-                    using (var view = new ArenaLauncherView3871(folder))
+                    using (var view = new ArenaLauncherView(folder))
                     {
                         string caption = null;
                         view.ServerStatusChanged += delegate { caption = view.HeaderCaption; };
@@ -72,7 +72,7 @@ public class LauncherViewTests
     public void ServerStatusRules(string json, bool expected, string text)
     {
         bool connected;
-        Assert.Equal(text, ArenaLauncherView3871.ReadServerStatus(json, out connected));
+        Assert.Equal(text, ArenaLauncherView.ReadServerStatus(json, out connected));
         Assert.Equal(expected, connected);
     }
 
@@ -101,8 +101,8 @@ public class LauncherViewTests
         using (var bitmap = new Bitmap(1, 1))
         using (var g = Graphics.FromImage(bitmap))
         {
-            Assert.Single(ArenaLauncherView3871.PaginateNews(g, new string[0]));
-            var pages = ArenaLauncherView3871.PaginateNews(g, new[] { "Courte.", string.Join(" ", new string[400]).Replace(" ", "mot ") });
+            Assert.Single(ArenaLauncherView.PaginateNews(g, new string[0]));
+            var pages = ArenaLauncherView.PaginateNews(g, new[] { "Courte.", string.Join(" ", new string[400]).Replace(" ", "mot ") });
             Assert.True(pages.Count > 1);
             Assert.Equal(1, pages[0][0].Number);
             Assert.Equal(2, pages[1][0].Number);
@@ -115,7 +115,7 @@ public class LauncherViewTests
     {
         Support.Ui(() =>
         {
-            using (var view = new ArenaLauncherView3871(Support.Folder(), false))
+            using (var view = new ArenaLauncherView(Support.Folder(), false))
             {
                 int changes = 0;
                 view.PageChanged += delegate { changes++; };

@@ -13,7 +13,7 @@ public class MaintenanceTests
     [Fact]
     public void GoodArchiveIsExtractedIntoTheCopy()
     {
-        string folder = Support.Folder(), copy = Support.Game(folder, ArenaInstallation3888.Folder);
+        string folder = Support.Folder(), copy = Support.Game(folder, ArenaInstallation.Folder);
         string zip = Support.Zip(Path.Combine(folder, "fix.zip"), "Data/fixed.txt"), progress = Path.Combine(folder, "progress.txt");
         Assert.Equal(0, Repair(progress, copy, zip));
         Assert.Equal("Data/fixed.txt", File.ReadAllText(Path.Combine(copy, "Data", "fixed.txt")));
@@ -31,7 +31,7 @@ public class MaintenanceTests
     [Fact]
     public void RefusedExtractionKeepsTheEngineCodeWithTheRewrittenText()
     {
-        string folder = Support.Folder(), copy = Support.Game(folder, ArenaInstallation3888.Folder);
+        string folder = Support.Folder(), copy = Support.Game(folder, ArenaInstallation.Folder);
         string zip = Support.Zip(Path.Combine(folder, "bad.zip"), "../escape.txt"), progress = Path.Combine(folder, "progress.txt");
         Assert.Equal(1, Repair(progress, copy, zip));
         Assert.Contains("Extraction interrompue", File.ReadAllText(progress));
@@ -40,7 +40,7 @@ public class MaintenanceTests
     [Fact]
     public void SelfUpdateIsRefusedWhileTheGameRuns()
     {
-        string folder = Support.Folder(), copy = Support.Game(folder, ArenaInstallation3888.Folder), progress = Path.Combine(folder, "progress.txt");
+        string folder = Support.Folder(), copy = Support.Game(folder, ArenaInstallation.Folder), progress = Path.Combine(folder, "progress.txt");
         using (var game = Support.Skyrim())
         {
             try { Assert.Equal(20, Repair(progress, copy, Path.Combine(folder, "none.zip"), "--mode", "self-update")); }

@@ -54,12 +54,12 @@ public class ServiceTests
     [Fact]
     public void SpokenFormulaIsRecognizedAndOthersRetried()
     {
-        var foreground = ArenaVoiceLease3844.Foreground;
+        var foreground = ArenaVoiceLease.Foreground;
         using (var bridge = MemoryMappedFile.CreateNew("Local\\ArenaVoiceLiveKitV2", 40))
         using (var view = bridge.CreateViewAccessor())
         {
             view.Write(0, 0x41564F49u); view.Write(4, 2u); view.Write(32, 1); view.Write(36, 1);
-            ArenaVoiceLease3844.Foreground = () => true;
+            ArenaVoiceLease.Foreground = () => true;
             try
             {
                 string id = Incantation("ignis, SURGE");
@@ -70,7 +70,7 @@ public class ServiceTests
                 Assert.Contains("cancelled", Call("POST", "/incantation/cancel", "{\"id\":\"" + id + "\"}"));
                 Await("/incantation/status?id=" + id, "\"status\":\"cancelled\"");
             }
-            finally { ArenaVoiceLease3844.Foreground = foreground; Environment.SetEnvironmentVariable("ARENA_SPEECH_INPUT", null); }
+            finally { ArenaVoiceLease.Foreground = foreground; Environment.SetEnvironmentVariable("ARENA_SPEECH_INPUT", null); }
         }
     }
 
@@ -114,14 +114,14 @@ public class ServiceTests
             image.Save(stream, ImageFormat.Png);
             png = stream.ToArray();
         }
-        using (var jpeg = Image.FromStream(new MemoryStream(Convert.FromBase64String(ArenaPortrait3898.ConvertImage(png)))))
+        using (var jpeg = Image.FromStream(new MemoryStream(Convert.FromBase64String(ArenaPortrait.ConvertImage(png)))))
         {
             Assert.Equal(new Size(192, 240), jpeg.Size);
             Assert.Equal(ImageFormat.Jpeg.Guid, jpeg.RawFormat.Guid);
         }
-        Assert.Contains("PNG ou JPEG", Assert.Throws<InvalidDataException>(() => ArenaPortrait3898.ConvertImage(Encoding.ASCII.GetBytes("GIF89a-------------------------"))).Message);
+        Assert.Contains("PNG ou JPEG", Assert.Throws<InvalidDataException>(() => ArenaPortrait.ConvertImage(Encoding.ASCII.GetBytes("GIF89a-------------------------"))).Message);
         byte[] huge = (byte[])png.Clone();
         new byte[] { 0, 0, 0x0F, 0xA1, 0, 0, 0x0F, 0xA0 }.CopyTo(huge, 16);
-        Assert.Contains("16 millions", Assert.Throws<InvalidDataException>(() => ArenaPortrait3898.ConvertImage(huge)).Message);
+        Assert.Contains("16 millions", Assert.Throws<InvalidDataException>(() => ArenaPortrait.ConvertImage(huge)).Message);
     }
 }

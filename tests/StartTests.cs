@@ -29,7 +29,7 @@ public class StartTests
         foreach (string file in Directory.GetFiles(Support.Out)) File.Copy(file, Path.Combine(launcher, Path.GetFileName(file)));
         string game = Support.Game(Path.Combine(folder, "Games"), "Skyrim Special Edition", "Skyrim.esm", "Skyrim - Textures0.bsa", "Extra.esp");
         // A copy begun by an earlier start, into which the player put a plugin of their own.
-        string copy = Support.Game(Path.Combine(folder, "Games"), ArenaInstallation3888.Folder, "Mine.esp");
+        string copy = Support.Game(Path.Combine(folder, "Games"), ArenaInstallation.Folder, "Mine.esp");
         File.WriteAllText(Path.Combine(copy, "arena-installation3888.json"), "{\"source\":\"" + game + "\"}");
         File.WriteAllText(Path.Combine(launcher, "launcher-config.json"), "{\"gamePath\":\"" + game + "\"}");
         string core = Path.Combine(launcher, "CydaRenCore.exe");
@@ -64,7 +64,7 @@ public class StartTests
     [Fact]
     public void RestoreCreationsPutsASetAsidePluginBack()
     {
-        string copy = Support.Game(Support.Folder(), ArenaInstallation3888.Folder);
+        string copy = Support.Game(Support.Folder(), ArenaInstallation.Folder);
         string batch = Path.Combine(copy, "Arena-Compatibility-Backup", "20260101-000000-batch");
         Support.Write(Path.Combine(batch, "ccBGSSSE001-Fish.esm"), "fish");
         Assert.Equal(0, Support.Run("CydaRen.exe", "--restore-creations", copy, batch));
@@ -75,7 +75,7 @@ public class StartTests
     [Fact]
     public void RestoreRefusesABatchOutsideTheBackupAndAPluginAlreadyInData()
     {
-        string copy = Support.Game(Support.Folder(), ArenaInstallation3888.Folder, "ccBGSSSE001-Fish.esm");
+        string copy = Support.Game(Support.Folder(), ArenaInstallation.Folder, "ccBGSSSE001-Fish.esm");
         string batch = Path.Combine(copy, "Arena-Compatibility-Backup", "batch");
         Support.Write(Path.Combine(batch, "ccBGSSSE001-Fish.esm"), "saved");
         Assert.Contains("hors de la sauvegarde", Assert.Throws<IOException>(() => ArenaCompatibility.Restore(copy, Path.Combine(copy, "Data"))).Message);
@@ -113,27 +113,27 @@ public class StartTests
         Support.Write(Path.Combine(launcher, "launcher-config.json"), "{\"gamePath\":\"" + game + "\"}");
         using (var skyrim = Support.Skyrim())
         {
-            try { Assert.Contains("Ferme Skyrim", Assert.Throws<IOException>(() => ArenaInstallation3888.Prepare(launcher)).Message); }
+            try { Assert.Contains("Ferme Skyrim", Assert.Throws<IOException>(() => ArenaInstallation.Prepare(launcher)).Message); }
             finally { skyrim.Kill(); }
         }
-        Assert.False(Directory.Exists(Path.Combine(folder, ArenaInstallation3888.Folder)));
+        Assert.False(Directory.Exists(Path.Combine(folder, ArenaInstallation.Folder)));
     }
 
     [Fact]
     public void CopyTakesOnlyBaseFilesAndRefusesAnUnknownFolderOfTheSameName()
     {
         string folder = Support.Folder();
-        ArenaInstallation3888.Documents = ArenaInstallation3888.Local = Path.Combine(folder, "profile");
+        ArenaInstallation.Documents = ArenaInstallation.Local = Path.Combine(folder, "profile");
         string game = Support.Game(folder, "Skyrim Special Edition", "Skyrim.esm", "Dawnguard.bsa", "Extra.esp", "Scripts/x.pex");
         string launcher = Path.Combine(folder, "launcher");
         Directory.CreateDirectory(launcher);
-        string copy = ArenaInstallation3888.Prepare(launcher, game);
+        string copy = ArenaInstallation.Prepare(launcher, game);
         Assert.Equal(new[] { "Dawnguard.bsa", "Skyrim.esm" }, Directory.GetFiles(Path.Combine(copy, "Data")).Select(Path.GetFileName).OrderBy(n => n).ToArray());
         Assert.Equal(game, ArenaOptions.Read(Path.Combine(launcher, "launcher-config.json"))["arenaBaseGame3888"]);
 
         string other = Support.Folder(), second = Support.Game(other, "Skyrim Special Edition");
-        Support.Write(Path.Combine(other, ArenaInstallation3888.Folder, "save.txt"), "mine");
-        Assert.Contains("sans identification", Assert.Throws<IOException>(() => ArenaInstallation3888.Prepare(launcher, second)).Message);
-        Assert.Single(Directory.GetFileSystemEntries(Path.Combine(other, ArenaInstallation3888.Folder)));
+        Support.Write(Path.Combine(other, ArenaInstallation.Folder, "save.txt"), "mine");
+        Assert.Contains("sans identification", Assert.Throws<IOException>(() => ArenaInstallation.Prepare(launcher, second)).Message);
+        Assert.Single(Directory.GetFileSystemEntries(Path.Combine(other, ArenaInstallation.Folder)));
     }
 }

@@ -91,7 +91,7 @@ class ArenaExtract
                     process.WaitForExit();
                     // Settings and load order are prepared only after a successful external
                     // extraction.
-                    if (process.ExitCode == 0 && PelrarenGraphics3962.IsPelraren(dest)) { PelrarenGraphics3962.Prepare(dest); PelrarenLoadOrder3963.Prepare(dest); }
+                    if (process.ExitCode == 0 && PelrarenGraphics.IsPelraren(dest)) { PelrarenGraphics.Prepare(dest); PelrarenLoadOrder.Prepare(dest); }
                     return process.ExitCode;
                 }
             }
@@ -101,7 +101,7 @@ class ArenaExtract
             string root = fullDestination.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             Plain(root);
             Directory.CreateDirectory(root);
-            if (PelrarenGraphics3962.IsPelraren(root) && File.Exists(Path.Combine(root, "SkyrimSE.exe"))) { PelrarenGraphics3962.Prepare(root); PelrarenLoadOrder3963.Prepare(root); }
+            if (PelrarenGraphics.IsPelraren(root) && File.Exists(Path.Combine(root, "SkyrimSE.exe"))) { PelrarenGraphics.Prepare(root); PelrarenLoadOrder.Prepare(root); }
             using (var source = File.OpenRead(archive))
             using (var zip = new ZipArchive(source, ZipArchiveMode.Read))
                 foreach (var entry in zip.Entries)
@@ -117,14 +117,14 @@ class ArenaExtract
                     Plain(fullPath);
                     // Entries ending in a slash are directories and have no content to write.
                     if (entry.FullName.EndsWith("/") || entry.FullName.EndsWith("\\")) { Directory.CreateDirectory(fullPath); continue; }
-                    if (PelrarenGraphics3962.SkipInstall(root, fullPath)) continue;
+                    if (PelrarenGraphics.SkipInstall(root, fullPath)) continue;
                     if (SameShader(entry, fullPath)) continue;
                     // Parents are created here because directory entries may be absent from the
                     // archive.
                     Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
                     using (var input = entry.Open()) using (var output = new FileStream(fullPath, FileMode.Create, FileAccess.Write, FileShare.None)) input.CopyTo(output);
                 }
-            if (PelrarenGraphics3962.IsPelraren(root)) { PelrarenGraphics3962.Prepare(root); PelrarenLoadOrder3963.Prepare(root); }
+            if (PelrarenGraphics.IsPelraren(root)) { PelrarenGraphics.Prepare(root); PelrarenLoadOrder.Prepare(root); }
             return 0;
         }
         catch (Exception ex) { Console.Error.WriteLine(ex.Message); try { File.AppendAllText(Path.Combine(Environment.CurrentDirectory, "arena-extraction.log"), DateTime.UtcNow.ToString("o") + " " + ex + Environment.NewLine); } catch { } return 2; }

@@ -12,7 +12,7 @@ public static class ArenaCompatibility
     /// <summary>
     /// Minimal transparent page that is written only when no index.html exists yet.
     /// </summary>
-    internal const string BrowserDocument3874 =
+    internal const string BrowserDocument =
         "<!doctype html>\n<html lang=\"fr\">\n" +
         "<head>\n  <meta charset=\"utf-8\">\n  <meta name=\"viewport\" content=\"width=device-width,initial-scale=1\">\n" +
         "  <title>Pelraren</title>\n  <style>html,body{margin:0;padding:0;width:100%;height:100%;background:transparent!important;overflow:hidden}</style>\n" +
@@ -34,7 +34,7 @@ public static class ArenaCompatibility
         PlainPath(index);
         if (File.Exists(index)) return false;
         Directory.CreateDirectory(Path.GetDirectoryName(index));
-        byte[] bytes = new UTF8Encoding(false).GetBytes(BrowserDocument3874);
+        byte[] bytes = new UTF8Encoding(false).GetBytes(BrowserDocument);
         // Checked again just before writing, because the game may have started since the first
         // check.
         GameClosed();
@@ -43,7 +43,7 @@ public static class ArenaCompatibility
     }
     public static void PrepareGameDirectory(string launcherDir, string baseGame = null)
     {
-        ArenaInstallation3888.Prepare(launcherDir, baseGame);
+        ArenaInstallation.Prepare(launcherDir, baseGame);
     }
 
     /// <summary>
@@ -192,7 +192,7 @@ public static class ArenaCompatibility
         foreach (string candidate in candidates) if (File.Exists(Path.Combine(candidate, "SkyrimSE.exe"))) return Root(candidate);
         return null;
     }
-    public static int PrepareShaderMenu3881(string gameRoot)
+    public static int PrepareShaderMenu(string gameRoot)
     {
         GameClosed();
         string root=Root(gameRoot);

@@ -236,7 +236,7 @@ internal static class ArenaIncantation
                         // The lease is checked again because game focus or the voice connection
                         // may have been lost while speaking. A confidence below 0.65 is reported
                         // as retry.
-                        bool ok = ArenaVoiceLease3844.Active()
+                        bool ok = ArenaVoiceLease.Active()
                             && e.Result.Grammar.Name == "Arena runes"
                             && e.Result.Confidence >= 0.65f
                             && Formulas.Any(f => Normalize(f) == Normalize(text));
@@ -245,13 +245,13 @@ internal static class ArenaIncantation
                         job.Confidence = ok ? e.Result.Confidence : 0;
                         // Single-mode recognition ends after one result, so the lease is released
                         // straight away.
-                        ArenaVoiceLease3844.Stop(job.Id);
+                        ArenaVoiceLease.Stop(job.Id);
                     }
                 };
                 engine.RecognizeCompleted += delegate(object sender, RecognizeCompletedEventArgs e) {
                     // This runs on every ending (result, silence, timeout cancel or device error),
                     // so the lease is always released here.
-                    ArenaVoiceLease3844.Stop(job.Id);
+                    ArenaVoiceLease.Stop(job.Id);
                     lock (Gate) {
                         if (job.Status == "listening") job.Status = e.Error == null ? "retry" : "error";
                         if (e.Error != null) job.Error = "Le microphone n’est pas disponible. Vérifie les autorisations audio Windows.";
@@ -269,7 +269,7 @@ internal static class ArenaIncantation
                     job.Engine = engine;
                     // Throwing here goes to the catch block, which records this message and
                     // disposes the engine.
-                    if (!ArenaVoiceLease3844.Start(job.Id))
+                    if (!ArenaVoiceLease.Start(job.Id))
                         throw new InvalidOperationException("Reviens dans Skyrim avec le vocal connecté pour prononcer la formule.");
                 }
                 engine.SetInputToDefaultAudioDevice();
@@ -277,7 +277,7 @@ internal static class ArenaIncantation
                 // listening starts.
                 lock (Gate) {
                     if (current != job || job.Status == "cancelled") {
-                        ArenaVoiceLease3844.Stop(job.Id);
+                        ArenaVoiceLease.Stop(job.Id);
                         engine.Dispose();
                         return;
                     }
@@ -289,7 +289,7 @@ internal static class ArenaIncantation
                 }
             } catch (Exception ex) {
                 // En cas d'erreur, l'allocation créée au démarrage ne doit pas survivre.
-                ArenaVoiceLease3844.Stop(job.Id);
+                ArenaVoiceLease.Stop(job.Id);
                 lock (Gate) {
                     if (current == job && job.Status != "cancelled") {
                         job.Status = "error";
@@ -309,7 +309,7 @@ internal static class ArenaIncantation
         SpeechRecognitionEngine engine = null;
         lock (Gate) {
             if (current == null || (id != null && current.Id != id)) return;
-            ArenaVoiceLease3844.Stop(current.Id);
+            ArenaVoiceLease.Stop(current.Id);
             if (current.Timeout != null) current.Timeout.Dispose();
             if (current.Status == "starting" || current.Status == "listening") current.Status = "cancelled";
             engine = current.Engine;

@@ -74,11 +74,11 @@ internal sealed class ArenaDiscord:Button{
                     PostMessage(parent,WM_LBUTTONDOWN,(IntPtr)MK_LBUTTON,(IntPtr)lp);
                     PostMessage(parent,WM_LBUTTONUP,(IntPtr)0,(IntPtr)lp);
                 };
-                using(ArenaLauncherView3871 view=new ArenaLauncherView3871(core.StartInfo.WorkingDirectory,true)){
+                using(ArenaLauncherView view=new ArenaLauncherView(core.StartInfo.WorkingDirectory,true)){
                 using(ArenaJournal invite=new ArenaJournal(false)){
-                using(ArenaChrome3865 header=new ArenaChrome3865(true))
-                using(ArenaChrome3865 readiness=new ArenaChrome3865(false))
-                using(PelrarenBrand3956 brand=new PelrarenBrand3956(core.StartInfo.WorkingDirectory))
+                using(ArenaChrome header=new ArenaChrome(true))
+                using(ArenaChrome readiness=new ArenaChrome(false))
+                using(PelrarenBrand brand=new PelrarenBrand(core.StartInfo.WorkingDirectory))
                 using(Form settingsHost=new Form())
                 using(ArenaOptions.SlateButton options=new ArenaOptions.SlateButton())
                 using(Form form=new Form())using(ArenaDiscord login=CreateAccountButton())using(System.Windows.Forms.Timer timer=new System.Windows.Forms.Timer()){

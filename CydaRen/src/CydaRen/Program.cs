@@ -21,16 +21,16 @@ internal static class Program{
             if(args.Length==3&&args[0]=="--restore-creations"){ArenaCompatibility.Restore(args[1],args[2]);return 0;}
             if(args.Length==2&&args[0]=="--render-discord-preview"){ArenaDiscord.RenderPreview(args[1]);return 0;}
             ArenaEndpoints.Prepare(dir);
-            ArenaInstallation3888.PrepareWithProgress(dir);
+            ArenaInstallation.PrepareWithProgress(dir);
             string game=Convert.ToString(ArenaOptions.Read(Path.Combine(dir,"launcher-config.json"))["gamePath"]);
-            ArenaCleanup3835.Run(dir,game);
+            ArenaCleanup.Run(dir,game);
             ArenaCompatibility.Prepare(game);
             ArenaCompatibility.RetireEyes(game,Path.Combine(dir,"retired-eyes.json"));
-            ArenaCompatibility.PrepareShaderMenu3881(game);
+            ArenaCompatibility.PrepareShaderMenu(game);
             ArenaCompatibility.EnsureBrowserDocument(game);
-            PelrarenGraphics3962.Prepare(game);
-            PelrarenLoadOrder3963.Prepare(game);
-            PelrarenLoadOrder3963.PrepareList();
+            PelrarenGraphics.Prepare(game);
+            PelrarenLoadOrder.Prepare(game);
+            PelrarenLoadOrder.PrepareList();
             Serve();
             RunCore(dir);
             return 0;
@@ -72,7 +72,7 @@ internal static class Program{
             if(method=="OPTIONS"){response.AddHeader("Access-Control-Allow-Methods","GET, POST");response.AddHeader("Access-Control-Allow-Headers","Content-Type");return;}
             string body,path=context.Request.RawUrl;
             using(StreamReader reader=new StreamReader(context.Request.InputStream,Encoding.UTF8))body=reader.ReadToEnd();
-            string json=path.StartsWith("/portrait/")?ArenaPortrait3898.Request(method,path,body):ArenaIncantation.Request(method,path,body);
+            string json=path.StartsWith("/portrait/")?ArenaPortrait.Request(method,path,body):ArenaIncantation.Request(method,path,body);
             byte[] bytes=Encoding.UTF8.GetBytes(json);
             response.ContentType="application/json; charset=utf-8";response.ContentLength64=bytes.Length;
             response.OutputStream.Write(bytes,0,bytes.Length);

@@ -5,7 +5,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 
-internal static class PelrarenExecutableMigration3957 {
+internal static class PelrarenExecutableMigration {
     static string Hash(string file) {
         using (SHA256 sha = SHA256.Create())
         using (FileStream stream = File.OpenRead(file))
@@ -32,13 +32,13 @@ internal static class PelrarenExecutableMigration3957 {
         string manifest = Path.Combine(dir, "pelraren-migration3957.json");
         // A junctioned manifest is ignored, so the hash list can only come from a file inside the
         // install folder.
-        if (!File.Exists(manifest) || !ArenaCleanup3835.SafeTree(dir, manifest)) return;
+        if (!File.Exists(manifest) || !ArenaCleanup.SafeTree(dir, manifest)) return;
         var retiredHashes = new JavaScriptSerializer().Deserialize<Dictionary<string, string[]>>(File.ReadAllText(manifest));
         string backup = Path.Combine(dir, "migration-backup3957");
         if (!Directory.Exists(backup)) Directory.CreateDirectory(backup);
         // Checked after creation so a backup folder that is or sits under a junction stops the
         // whole migration.
-        if (!ArenaCleanup3835.SafeTree(dir, backup)) return;
+        if (!ArenaCleanup.SafeTree(dir, backup)) return;
         string[] executables = new string[]{
             "ArenaLauncher.exe", "ArenaLauncherCore.exe", "ArenaMaintenance.exe", "ArenaMaintenanceCore.exe",
             "UninstallArena.exe", "tools/ArenaVoice/ArenaVoice.exe", "runtime/ArenaVoice/ArenaVoice.exe"
@@ -48,7 +48,7 @@ internal static class PelrarenExecutableMigration3957 {
             string[] hashes;
             // Running executables are skipped, since moving them could fail or leave a launcher
             // without its image.
-            if (!retiredHashes.TryGetValue(name, out hashes) || !File.Exists(path) || !ArenaCleanup3835.SafeTree(dir, path) || ProcessBusy(path)) continue;
+            if (!retiredHashes.TryGetValue(name, out hashes) || !File.Exists(path) || !ArenaCleanup.SafeTree(dir, path) || ProcessBusy(path)) continue;
             string hash = Hash(path);
             if (Array.IndexOf(hashes, hash) < 0) continue;
             // The 12-character hash prefix lets different retired builds of one name coexist in

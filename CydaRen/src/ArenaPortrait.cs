@@ -11,7 +11,7 @@ using System.Web.Script.Serialization;
 /// <summary>
 /// Only one import runs at a time. The status endpoint hides a job once it is two minutes old.
 /// </summary>
-internal static class ArenaPortrait3898
+internal static class ArenaPortrait
 {
     private static readonly object Gate = new object();
     private static Job current;

@@ -11,7 +11,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Net.Http;
 
-public static class ArenaInstallation3888 {
+public static class ArenaInstallation {
     public const string Folder = "Skyrim Special Edition - Pelraren";
     public const string LegacyFolder = "Skyrim Special Edition - Arena";
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
@@ -276,7 +276,7 @@ public static class ArenaInstallation3888 {
     }
 
     public static void PrepareWithProgress(string dir) {
-        ArenaLauncherView3871.PrepareInstallation(dir, ArenaCompatibility.SelectedRoot, delegate(string folder, string source) {
+        ArenaLauncherView.PrepareInstallation(dir, ArenaCompatibility.SelectedRoot, delegate(string folder, string source) {
             Prepare(folder, source);
         }, true);
     }
@@ -388,7 +388,7 @@ internal sealed class ArenaJournal : Form {
     }
 }
 
-internal sealed class ArenaChrome3865 : Form {
+internal sealed class ArenaChrome : Form {
     readonly bool header;
     static GraphicsPath HeaderText(bool subtitle) {
         GraphicsPath p = new GraphicsPath();
@@ -402,7 +402,7 @@ internal sealed class ArenaChrome3865 : Form {
     /// <summary>
     /// The control is disabled, so it takes no input itself.
     /// </summary>
-    internal ArenaChrome3865(bool isHeader) {
+    internal ArenaChrome(bool isHeader) {
         header = isHeader; TopLevel = false; FormBorderStyle = FormBorderStyle.None; ShowInTaskbar = false;
         AutoScaleMode = AutoScaleMode.None; BackColor = Color.FromArgb(7, 14, 20); DoubleBuffered = true; Enabled = false;
     }
@@ -450,9 +450,9 @@ internal sealed class ArenaChrome3865 : Form {
         }
     }
 }
-internal sealed class PelrarenBrand3956 : Form {
+internal sealed class PelrarenBrand : Form {
     readonly Image logo;
-    internal PelrarenBrand3956(string directory) {
+    internal PelrarenBrand(string directory) {
         TopLevel = false; FormBorderStyle = FormBorderStyle.None; ShowInTaskbar = false;
         AutoScaleMode = AutoScaleMode.None; DoubleBuffered = true; Enabled = false;
         BackColor = Color.FromArgb(7, 14, 20);

@@ -5,7 +5,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
-public static class PelrarenLoadOrder3963
+public static class PelrarenLoadOrder
 {
     /// <summary>
     /// Replaceable so callers can substitute another check for the process lookup.

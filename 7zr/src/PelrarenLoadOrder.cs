@@ -4,7 +4,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
-public static class PelrarenLoadOrder3963 {
+public static class PelrarenLoadOrder {
   /// <summary>
   /// Replaceable check, so the running-game test can be swapped out.
   /// </summary>

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 
 // Protocole local partagé avec le bridge LiveKit. Le tick 0 signifie "rendre le micro libre".
-internal static class ArenaVoiceLease3844
+internal static class ArenaVoiceLease
 {
     /// <summary>
     /// There is one owner at a time. While owned, a timer rewrites the deadline every 250 ms, so

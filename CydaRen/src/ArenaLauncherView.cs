@@ -11,7 +11,7 @@ using System.Windows.Forms;
 using System.IO;
 using System.Runtime.ExceptionServices;
 
-internal sealed class ArenaLauncherView3871 : Form
+internal sealed class ArenaLauncherView : Form
     {
         private bool preparing;
         private long preparationDone;
@@ -62,7 +62,7 @@ internal sealed class ArenaLauncherView3871 : Form
         internal Action<int, int> NativeClick;
         internal static readonly string[] MaintenanceProcessNames = { "PelrarenMaintenance", "PelrarenMaintenanceCore", "ArenaMaintenance", "ArenaMaintenanceCore" };
 
-        internal ArenaLauncherView3871(string dir, bool connect = true)
+        internal ArenaLauncherView(string dir, bool connect = true)
         {
             // The bitwise OR adds TLS 1.2 to the protocols already enabled process-wide and
             // removes none of them.
@@ -509,7 +509,7 @@ internal sealed class ArenaLauncherView3871 : Form
                 // A scaled top strip, 54 units at full size, is left above the view for the logo
                 // and title.
                 int chrome = (int)(54.0 * width / 1280.0);
-                using (var view = new ArenaLauncherView3871(dir, connect))
+                using (var view = new ArenaLauncherView(dir, connect))
                 using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
                 using (var worker = new BackgroundWorker())
                 {
@@ -538,11 +538,11 @@ internal sealed class ArenaLauncherView3871 : Form
                         }
                     object gate = new object(); long done = 0, total = 0; string text = "Recherche du dossier Skyrim…";
                     Exception failure = null; bool finished = false;
-                    Action<long, long, string> previous = ArenaInstallation3888.Progress;
+                    Action<long, long, string> previous = ArenaInstallation.Progress;
                     // The progress callback runs on the worker thread. It only records values
                     // under the lock; the 100 ms timer copies them into the view on the UI thread.
                     // The previous handler is saved so it can be restored.
-                    ArenaInstallation3888.Progress = (d, t, n) => { lock (gate) { done = d; total = t; text = t > 0 ? "Copie du jeu · " + n : n; } };
+                    ArenaInstallation.Progress = (d, t, n) => { lock (gate) { done = d; total = t; text = t > 0 ? "Copie du jeu · " + n : n; } };
                     timer.Tick += (s, e) =>
                     {
                         lock (gate) { view.preparationDone = done; view.preparationTotal = total; view.preparationText = text; }
@@ -570,7 +570,7 @@ internal sealed class ArenaLauncherView3871 : Form
                         }
                         // Resets the shown progress to an indeterminate state before copying
                         // starts.
-                        ArenaInstallation3888.Progress(0, 0, "Vérification du dossier Pelraren…"); prepare(dir, source);
+                        ArenaInstallation.Progress(0, 0, "Vérification du dossier Pelraren…"); prepare(dir, source);
                     };
                     // Closing is allowed only after the finished flag is set here.
                     worker.RunWorkerCompleted += (o, e) => { failure = e.Error; finished = true; timer.Stop(); host.Close(); };
@@ -578,7 +578,7 @@ internal sealed class ArenaLauncherView3871 : Form
                     host.FormClosing += (o, e) => { if (!finished) e.Cancel = true; };
                     host.Shown += (s, e) => { timer.Start(); worker.RunWorkerAsync(); };
                     // The previous progress handler is restored even if the dialog throws.
-                    try { host.ShowDialog(); } finally { timer.Stop(); ArenaInstallation3888.Progress = previous; }
+                    try { host.ShowDialog(); } finally { timer.Stop(); ArenaInstallation.Progress = previous; }
                     // Rethrows the worker's exception with its original stack trace, not the one
                     // from this line.
                     if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();

@@ -5,7 +5,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
-public static class PelrarenGraphics3962
+public static class PelrarenGraphics
 {
     /// <summary>
     /// Paths are relative to the game root and use forward slashes, and SkipInstall compares them

@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 
-internal static class ArenaCleanup3835 {
+internal static class ArenaCleanup {
     /// <summary>True when path lies under root and neither it, its parents up to root, nor anything below it is a reparse point.</summary>
     public static bool SafeTree(string root, string path) {
         // The separator is trimmed and re-added so a sibling such as "dir2" can't pass the prefix
@@ -29,7 +29,7 @@ internal static class ArenaCleanup3835 {
 
     public static void Run(string dir, string game) {
         // Migration failures are swallowed so that the cleanup below still runs.
-        try { PelrarenExecutableMigration3957.Run(dir); }
+        try { PelrarenExecutableMigration.Run(dir); }
         catch { }
         if (!File.Exists(Path.Combine(dir, "CydaRenCore.exe"))) return;
         try {
