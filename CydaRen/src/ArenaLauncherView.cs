@@ -193,8 +193,7 @@ internal sealed class ArenaLauncherView : Form
             // online.
             if (!value.TryGetValue("playersOnline", out online) || !(online is int) || (int)online < 0)
                 return "En ligne · effectif indisponible";
-            int count = (int)online;
-            return count + " / 300 joueurs · En ligne";
+            return (int)online + " / 300 joueurs · En ligne";
         }
 
         private async void RefreshServer()
@@ -270,7 +269,7 @@ internal sealed class ArenaLauncherView : Form
                 FlatStyle = FlatStyle.Flat; FlatAppearance.BorderSize = 0;
                 BackColor = Color.FromArgb(11, 23, 32);
                 ForeColor = Color.FromArgb(189, 205, 214);
-                Font = new Font("Segoe UI", 16f / 2, FontStyle.Bold);
+                Font = new Font("Segoe UI", 8f, FontStyle.Bold);
                 Cursor = Cursors.Hand;
                 MouseEnter += (s, e) => { hover = true; Invalidate(); };
                 MouseLeave += (s, e) => { hover = false; Invalidate(); };

@@ -150,8 +150,8 @@ internal static bool Allowed(string value) {
             throw new InvalidDataException("Le portrait est trop grand (16 millions de pixels maximum).");
         using (var source = new MemoryStream(bytes))
         using (var image = Image.FromStream(source, true, true)) {
-            using (var base64 = new Bitmap(192, 240)) {
-                using (var g = Graphics.FromImage(base64)) {
+            using (var portrait = new Bitmap(192, 240)) {
+                using (var g = Graphics.FromImage(portrait)) {
                     g.Clear(Color.FromArgb(223, 207, 170));
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                     // Taking the larger ratio fills the whole 192x240 frame and crops the overflow
@@ -166,7 +166,7 @@ internal static bool Allowed(string value) {
                 // quality fits, the method throws.
                 foreach (long quality in new long[] { 75, 60, 45, 30 }) using (var output = new MemoryStream()) using (var parameters = new EncoderParameters(1)) {
                     parameters.Param[0] = new EncoderParameter(Encoder.Quality, quality);
-                    base64.Save(output, encoder, parameters);
+                    portrait.Save(output, encoder, parameters);
                     if (output.Length <= 24576) return Convert.ToBase64String(output.ToArray());
                 }
             }

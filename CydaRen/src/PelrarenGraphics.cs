@@ -533,7 +533,7 @@ public static class PelrarenGraphics
         // the whole run with nothing changed. Entries that do not exist are ignored.
         foreach (string item in Retired)
         {
-            string item1 = item; string file = Path.Combine(root, item1); Plain(file); if (File.Exists(file)) found.Add(item1);
+            string file = Path.Combine(root, item); Plain(file); if (File.Exists(file)) found.Add(item);
         }
         // When nothing is left to remove, this returns false without creating the backup folder or
         // the log.

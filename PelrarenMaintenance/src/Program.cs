@@ -43,7 +43,7 @@ internal class ArenaMaintenanceGuard {
       if (args[i] == "--mode") mode = args[i + 1];
     }
     if (app == null) return 2;
-    // Validation runs before taking the shared 3833 mutex: a path failure must
+    // Validation runs before taking the shared maintenance mutex: a path failure must
     // not wait behind another maintenance run.
     for (int i = 0; i + 1 < args.Length; i++) if (args[i] == "--game-path" && !string.Equals(Path.GetFileName(Path.GetFullPath(args[i + 1]).TrimEnd('\\')), "Skyrim Special Edition - Pelraren", StringComparison.OrdinalIgnoreCase)) { if (progress != null) File.WriteAllText(progress, "0\nDossier solo protégé\nFerme puis relance Pelraren pour préparer sa copie indépendante.\n", new UTF8Encoding(false)); return 22; }
     using (var mutex = new Mutex(false, @"Local\ArenaMaintenanceSerial3833")) {
@@ -53,7 +53,7 @@ internal class ArenaMaintenanceGuard {
         // An abandoned mutex is still owned by this thread, so the run proceeds.
         try { acquired = mutex.WaitOne(TimeSpan.FromMinutes(15)); } catch (AbandonedMutexException) { acquired = true; }
         if (!acquired) return 21;
-        // Checked after acquiring the shared 3833 mutex: a concurrent
+        // Checked after acquiring the shared maintenance mutex: a concurrent
         // self-update cannot start between this check and the extraction.
         if (mode == "self-update" && Process.GetProcessesByName("SkyrimSE").Length > 0) {
           if (progress != null) File.WriteAllText(progress, "0\nFermez Skyrim\nFermez le jeu avant de réparer ses fichiers.\n", new UTF8Encoding(false));

@@ -26,7 +26,7 @@ internal sealed class ArenaDiscord:Button{
         // The account button gets its click handler from the embedding code; only the invite
         // button opens the link itself.
         if(!account)Click+=delegate{
-            if(!DiscordAuth.Open(Invite))MessageBox.Show("Ouvre ce lien dans ton navigateur : https://discord.gg/example-invite","Discord Pelraren");
+            if(!DiscordAuth.Open(Invite))MessageBox.Show("Ouvre ce lien dans ton navigateur : "+Invite,"Discord Pelraren");
         };
     }
     protected override void OnPaint(PaintEventArgs e){
@@ -70,12 +70,12 @@ internal sealed class ArenaDiscord:Button{
                     float k=c.Right/1280f;int lp=((int)(ly*k)<<16)|((int)(lx*k)&0xffff);
                     // The move, press and release are posted in this order so the launcher sees a
                     // complete click at one point; only the press carries MK_LBUTTON.
-                    PostMessage(parent,WM_MOUSEMOVE,(IntPtr)0,(IntPtr)lp);
+                    PostMessage(parent,WM_MOUSEMOVE,IntPtr.Zero,(IntPtr)lp);
                     PostMessage(parent,WM_LBUTTONDOWN,(IntPtr)MK_LBUTTON,(IntPtr)lp);
-                    PostMessage(parent,WM_LBUTTONUP,(IntPtr)0,(IntPtr)lp);
+                    PostMessage(parent,WM_LBUTTONUP,IntPtr.Zero,(IntPtr)lp);
                 };
                 using(ArenaLauncherView view=new ArenaLauncherView(core.StartInfo.WorkingDirectory,true)){
-                using(ArenaJournal invite=new ArenaJournal(false)){
+                using(ArenaJournal journal=new ArenaJournal(false)){
                 using(ArenaChrome header=new ArenaChrome(true))
                 using(ArenaChrome readiness=new ArenaChrome(false))
                 using(PelrarenBrand brand=new PelrarenBrand(core.StartInfo.WorkingDirectory))
